@@ -1,0 +1,61 @@
+using System;
+using JalsaTor.AssistantServices;
+using JalsaTor.Net.FyNetConnection;
+using JalsaTor.Net.FyNetConnection.Src;
+using JalsaTor.Extension;
+using JalsaTor.IO.File;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Authentication;
+using JalsaTor.IO;
+using System.Net.Security;
+using System.Net.Sockets;
+
+namespace JalsaTor.Net.LSTP
+{
+    /// <summary>   
+    /// 请求信息
+    /// </summary>
+    internal class RequestInfo
+    {
+        #region 公共属性
+
+        /// <summary>
+        /// 回调方法
+        /// </summary>
+        internal Action<LSTPResponse> Callback { get; set; }
+
+        /// <summary>
+        /// 请求时间
+        /// </summary>
+        internal DateTime RequestTime { get; set; } = DateTime.Now;
+        #endregion
+    }
+    /// <summary>
+    /// 大文件请求信息
+    /// </summary>
+    internal class FileRequestInfo
+    {
+        #region 公共属性
+        /// <summary>
+        /// 文件完整路径
+        /// </summary>
+        internal string FullName { get; set; }
+        /// <summary>
+        /// 文件短路径
+        /// </summary>
+        internal string ShortName { get; set; }
+        /// <summary>
+        /// 回调方法
+        /// </summary>
+        internal Action Callback { get; set; }
+        /// <summary>
+        /// 错误计数
+        /// </summary>
+        internal int ErrorCount { get; set; }
+        /// <summary>
+        /// 请求时间
+        /// </summary>
+        internal DateTime RequestTime { get; set; } = DateTime.Now;
+        #endregion
+    }
+}

@@ -1,0 +1,27 @@
+using JalsaTor.AssistantServices;
+using JalsaTor.Net.FyNetConnection;
+using JalsaTor.Net.FyNetConnection.Src;
+using JalsaTor.Extension;
+using JalsaTor.IO.File;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Authentication;
+
+namespace JalsaTor.Net.LSTP
+{
+    /// <summary>
+    /// 接收文件参数
+    /// </summary>
+    public class ReceiveFileConfig
+    {
+        /// <summary>
+        /// 文件存储文件夹
+        /// </summary>
+        public string Path { get; set; }
+
+   
+        /// <summary>
+        /// 目标文件名，如果为空，则使用客户端的文件名
+        /// </summary>
+        public string DestName { get; set; }
+    }
+}
