@@ -45,6 +45,7 @@ namespace JalsaTor.Net
         /// <param name="data"></param>
         public void SendData(byte[] data)
         {
+            client.Send(data);
         }
 
         /// <summary>

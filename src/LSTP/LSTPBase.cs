@@ -93,7 +93,7 @@ namespace JalsaTor.Net.LSTP
                     OnRequestCallback?.Invoke(request, response);
                 }
 
-                LSTPResponse resp= response.ToResponse();
+                CSon resp= response.ToResponse();
                 resp.ToBytesList(ref bytes);
 
             }
@@ -139,7 +139,7 @@ namespace JalsaTor.Net.LSTP
                         fullFileName = Path.Combine(receiveFileConfig.Path, string.IsNullOrWhiteSpace(receiveFileConfig.DestName) ? Path.GetFileName(sourceFileName) : receiveFileConfig.DestName);
                     }else
                     {
-                        fullFileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "files\\", Path.GetFileName(sourceFileName));
+                        fullFileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "files", Path.GetFileName(sourceFileName));
                     }
 
                     var file = new FileInfo(fullFileName);

@@ -3,7 +3,6 @@ using JalsaTor.AssistantServices;
 using JalsaTor.Net.FyNetConnection;
 using JalsaTor.Net.FyNetConnection.Src;
 using JalsaTor.Extension;
-using JalsaTor.IO.File;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Authentication;
 using JalsaTor.IO;

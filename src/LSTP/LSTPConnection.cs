@@ -8,12 +8,10 @@ using JalsaTor.Converter;
 using JalsaTor.Net.SimSocket;
 using System.IO;
 using System.Net.Http;
-using JalsaTor.IO.Compression;
 using JalsaTor.IO;
 using System.Net.WebSockets;
 using System.Threading;
 using System.Net;
-using JalsaTor.Text;
 using System.Runtime.CompilerServices;
 
 namespace JalsaTor.Net.LSTP
@@ -286,7 +284,7 @@ namespace JalsaTor.Net.LSTP
                             LSTPWebRequest request = null;
                             if (response.Status == 0)
                             {
-                                if (pos >= totalLen -1)
+                                if (pos + LSTPConnection.FileBlock >= totalLen)
                                 {
                                     val.Callback?.Invoke();
 

@@ -1,11 +1,6 @@
 using System;
 using JalsaTor.Converter;
 using JalsaTor.IO;
-using JalsaTor.IO.Compression;
-using JalsaTor.ParameterType;
-using JalsaTor.Security.Cryptography;
-using JalsaTor.Text;
-using JalsaTor.Threading.Taskes;
 using System.Net.NetworkInformation;
 using System.Net.Http.Headers;
 

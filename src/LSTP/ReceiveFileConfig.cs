@@ -2,7 +2,6 @@ using JalsaTor.AssistantServices;
 using JalsaTor.Net.FyNetConnection;
 using JalsaTor.Net.FyNetConnection.Src;
 using JalsaTor.Extension;
-using JalsaTor.IO.File;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Authentication;
 

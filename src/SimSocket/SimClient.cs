@@ -162,7 +162,7 @@ namespace JalsaTor.Net.SimSocket
         /// </summary>
         private void PingTask()
         {
-            while (true)
+            while (!_disposed)
             {
                 System.Threading.Thread.Sleep(1000);
                 if ((DateTime.Now - SimStateObject.lastReceivedTime).TotalSeconds >= PingTime)
@@ -178,7 +178,7 @@ namespace JalsaTor.Net.SimSocket
         /// </summary>
         private void CheckConnection()
         {
-            while (true)
+            while (!_disposed)
             {
                 System.Threading.Thread.Sleep(1000);
                 try
@@ -188,7 +188,7 @@ namespace JalsaTor.Net.SimSocket
                         this.IsConnect = false;
                     }
 
-                    if (!this.IsConnect && !_isConnecting)
+                    if (!this.IsConnect && !_isConnecting && !_disposed)
                     {
                         _isConnecting = true;
                         SimStateObject.lastReceivedTime = DateTime.Now;
@@ -278,6 +278,7 @@ namespace JalsaTor.Net.SimSocket
         private Task _taskPing;
         private Task _taskCheck;
         private bool _isConnecting;
+        private volatile bool _disposed;
 
         #endregion
 
@@ -429,15 +430,7 @@ namespace JalsaTor.Net.SimSocket
         {
             try
             {
-                if (this._taskPing != null)
-                {
-                    this._taskPing.Dispose();
-                }
-
-                if (this._taskCheck != null)
-                {
-                    this._taskCheck.Dispose();
-                }
+                _disposed = true;
 
                 if (SimStateObject.workSocket != null)
                 {

@@ -1,5 +1,7 @@
 using JalsaTor.Net.FyNetConnection;
 using JalsaTor.Net.IOT.DeviceEdge.Communication;
+using System;
+using System.Collections.Generic;
 using System.Net.Sockets;
 
 namespace JalsaTor.Net.IOT.DeviceEdge
@@ -39,6 +41,12 @@ namespace JalsaTor.Net.IOT.DeviceEdge
         /// </summary>
         public FilterHandler FilterFunc { get; set; }
         #endregion
+        #region 私有成员
+        /// <summary>
+        /// 已接入的状态对象
+        /// </summary>
+        private readonly List<IOTStateObject> _stateObjects = new List<IOTStateObject>();
+        #endregion
         #region 构造方法
         /// <summary>
         /// 初始化
@@ -57,20 +65,34 @@ namespace JalsaTor.Net.IOT.DeviceEdge
         /// <returns></returns>
         internal virtual IOTStateObject AcceptCallback(FyServer fyServer, Socket socket)
         {
-            if (OnAcceptCallback != null)
+            var stateObject = OnAcceptCallback != null ? (IOTStateObject)OnAcceptCallback(fyServer, socket) : new IOTStateObject(1024, true) { };
+            lock (_stateObjects)
             {
-                return (IOTStateObject)OnAcceptCallback(fyServer, socket);
+                _stateObjects.Add(stateObject);
             }
-            return new IOTStateObject(1024, true) { };
+            return stateObject;
         }
 
         internal virtual IOTStateObject FindIOTStateObjectByGatewaySN(string gatewaySN)
         {
-            return null;
+            return FindLast(o => o.GatewaySN == gatewaySN);
         }
         internal virtual IOTStateObject FindIOTStateObjectBySN(string sn)
         {
-            return null;
+            return FindLast(o => o.SNs != null && o.SNs.Contains(sn));
+        }
+
+        /// <summary>
+        /// 查找最后接入的符合条件的状态对象（重连后为新连接）
+        /// </summary>
+        /// <param name="match"></param>
+        /// <returns></returns>
+        private IOTStateObject FindLast(Predicate<IOTStateObject> match)
+        {
+            lock (_stateObjects)
+            {
+                return _stateObjects.FindLast(match);
+            }
         }
         #endregion
         #region 公共代理

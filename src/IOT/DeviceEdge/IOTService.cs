@@ -1,5 +1,6 @@
 using JalsaTor.Extension;
 using JalsaTor.AssistantServices;
+using JalsaTor.Net.FyNetConnection;
 using JalsaTor.Net.IOT.DeviceEdge.Communication;
 using System;
 using System.Collections.Generic;
@@ -34,6 +35,27 @@ namespace JalsaTor.Net.IOT.DeviceEdge
         {
             try
             {
+                Protocols = protocols;
+                //每个协议监听各自端口
+                foreach (BaseProtocol protocol in protocols)
+                {
+                    serviceContext.AddService<FyServer>(Guid.NewGuid().ToString("N")).Configure((service) =>
+                    {
+                        ((FyServer)service).SetPort(protocol.Port)
+                        .SetSubPackageMode(protocol.SubPackageMode)
+                        .SetAcceptCallback(protocol.AcceptCallback)
+                        .SetReceiveCallback((server, stateObject, data) =>
+                        {
+                            var iotStateObject = (IOTStateObject)stateObject;
+                            if (protocol.FilterFunc == null || protocol.FilterFunc(iotStateObject, data))
+                            {
+                                CommunicationManager.SendCallback(iotStateObject, data);
+                            }
+                        });
+                    });
+                }
+                StartUpCallback?.Invoke(serviceContext);
+                serviceContext.Run();
                 //启动
                 CommunicationManager.Start();
                 //开启GC

@@ -141,20 +141,33 @@ namespace JalsaTor.Net.IOT.DeviceEdge.Communication
                                         continue;
                                     }
                                     var q = _commands[session];
-                                    if (q.Count > 0)
+                                    if (q.Count == 0)
                                     {
-                                        thisCmd = q.Peek();
+                                        continue;
                                     }
+                                    var cmd = q.Peek();
                                     if (session.IsBusy)
                                     {
-                                        //设备回复超时的指令,超过等待时间并且SendCount大于RetryTimes,移除，判断下个指令
-                                        if ((now - thisCmd.SendTime.Value).TotalSeconds >= TimeOut && thisCmd.SendCount > thisCmd.RetryTimes)
+                                        //等待设备回复，未超时则不重发
+                                        if ((now - cmd.SendTime.Value).TotalSeconds < TimeOut)
                                         {
-                                            thisCmd = null;
+                                            continue;
+                                        }
+                                        //设备回复超时的指令,SendCount大于RetryTimes,移除，判断下个指令
+                                        if (cmd.SendCount > cmd.RetryTimes)
+                                        {
                                             session.IsBusy = false;
                                             q.Dequeue();
+                                            continue;
                                         }
                                     }
+                                    //无需回复的指令只发一次
+                                    if (!cmd.NeedReply)
+                                    {
+                                        q.Dequeue();
+                                    }
+                                    thisCmd = cmd;
+                                    break;
                                 }
                             }
                         }
@@ -194,11 +207,11 @@ namespace JalsaTor.Net.IOT.DeviceEdge.Communication
                 thisCmd.IOTStateObject.LastSendTime = DateTime.Now;
                 thisCmd.IOTStateObject.CurrentCommand = thisCmd;
                 thisCmd.SendTime = thisCmd.IOTStateObject.LastSendTime;
-                thisCmd.IOTStateObject.WorkSocket.BeginSend(thisCmd.Data, 0, thisCmd.Data.Length, SocketFlags.None, new AsyncCallback(SendCallback), thisCmd);
                 if (thisCmd.NeedReply)
                 {
                     thisCmd.IOTStateObject.IsBusy = true;
                 }
+                thisCmd.IOTStateObject.WorkSocket.BeginSend(thisCmd.Data, 0, thisCmd.Data.Length, SocketFlags.None, new AsyncCallback(SendCallback), thisCmd);
             }
             catch (Exception ex)
             {
