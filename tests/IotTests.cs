@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using JalsaTor.AssistantServices;
 using JalsaTor.Net.IOT.DeviceEdge;
 using JalsaTor.Net.IOT.DeviceEdge.Communication;
 using Xunit;
@@ -20,6 +21,7 @@ namespace JalsaTor.Net.Tests
         {
             int port = TestNet.FreePort();
             var service = new IOTService { serviceContext = TestNet.Context() };
+            service.StartUpCallback = context => _startedWith = context;
             var protocol = new BaseProtocol(port)
             {
                 //设备以"GW"开头的数据报告自己的网关编号
@@ -37,6 +39,8 @@ namespace JalsaTor.Net.Tests
             service.Start(new List<BaseProtocol> { protocol });
             return (service, port);
         });
+
+        private static IAssistantServiceContext _startedWith;
 
         private static (Socket Device, IOTStateObject State) Device(string sn, IOTStateObject previous = null)
         {
@@ -66,6 +70,7 @@ namespace JalsaTor.Net.Tests
             CommunicationManager.TimeOut = 15;
             var (device, state) = Device("GW01");
             var (service, port) = Shared.Value;
+            Assert.Same(service.serviceContext, _startedWith);
             Assert.Same(state, service.FindIOTStateObjectByGatewaySN("GW01", port));
             Assert.Null(service.FindIOTStateObjectByGatewaySN("GW01", port + 1));
             Assert.Null(service.FindIOTStateObjectByGatewaySN("GW99"));

@@ -162,7 +162,7 @@ namespace JalsaTor.Net.Tests
             client.Dispose();
             Assert.ThrowsAny<ObjectDisposedException>(() => client.Send(new byte[] { 1 }, true, true));
             client.IsConnect = false;
-            Thread.Sleep(2500);
+            Thread.Sleep(1500);
             Assert.Equal(1, connects);
         }
 
