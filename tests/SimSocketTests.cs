@@ -20,7 +20,7 @@ namespace JalsaTor.Net.Tests
         /// <summary>
         /// 启动服务端，回显以"echo"开头的帧
         /// </summary>
-        private int StartServer()
+        private int StartServer(byte[] greeting = null)
         {
             int port = TestNet.FreePort();
             IAssistantServiceContext context = TestNet.Context();
@@ -29,7 +29,14 @@ namespace JalsaTor.Net.Tests
                 var server = (SimServer)service;
                 server.IpAddress = IPAddress.Loopback;
                 server.Port = port;
-                server.OnAccept = client => _accepted.Enqueue(client);
+                server.OnAccept = client =>
+                {
+                    _accepted.Enqueue(client);
+                    if (greeting != null)
+                    {
+                        client.Send(greeting);
+                    }
+                };
                 server.OnReceive = (client, frame) =>
                 {
                     if (frame.Frame != null && frame.Frame.Length >= 4 && frame.Frame[0] == (byte)'e' && frame.Frame[1] == (byte)'c')
@@ -110,22 +117,34 @@ namespace JalsaTor.Net.Tests
         }
 
         [Fact]
-        public void PingKeepsQuietClientAndDroppedClientReconnectsUnderSameID()
+        public void PingKeepsQuietClientAndDroppedClientRetriesUntilItReconnectsUnderSameID()
         {
             int port = StartServer();
             var quiet = Connect(port);
             var dropped = Connect(port);
-            int disconnects = 0, quietDisconnects = 0;
+            int disconnects = 0, quietDisconnects = 0, refused = 0;
             quiet.OnDisConnect = c => Interlocked.Increment(ref quietDisconnects);
             dropped.OnDisConnect = c => Interlocked.Increment(ref disconnects);
+            dropped.OnException = (ex, c) =>
+            {
+                if (ex is SocketException se && se.SocketErrorCode == SocketError.ConnectionRefused)
+                {
+                    Interlocked.Increment(ref refused);
+                }
+            };
             Assert.True(TestNet.WaitUntil(() => _accepted.Count == 2));
             var serverSide = _accepted.Single(c => c.SimSocketInfo.ID == dropped.SimSocketInfo.ID);
             var start = DateTime.Now;
+            var live = dropped.SimSocketInfo.RemoteEndPoint;
+            dropped.SimSocketInfo.RemoteEndPoint = new IPEndPoint(IPAddress.Loopback, TestNet.FreePort());
             serverSide.SimStateObject.workSocket.Dispose();
 
             var limit = (quiet.PingTime + 15) * 1000;
+            Assert.True(TestNet.WaitUntil(() => refused > 0, limit), "未尝试重连");
+            dropped.SimSocketInfo.RemoteEndPoint = live;
             Assert.True(TestNet.WaitUntil(() => quiet.SimStateObject.lastReceivedTime > start.AddSeconds(quiet.PingTime - 1), limit), "未收到pong");
-            Assert.True(TestNet.WaitUntil(() => disconnects == 1 && dropped.IsConnect, limit), "未重连");
+            Assert.True(TestNet.WaitUntil(() => dropped.IsConnect), "未重连");
+            Assert.Equal(1, disconnects);
             dropped.Send(new byte[] { 1, 2, 3 });
             Assert.True(_serverGot.TryTake(out var got, 10000));
             Assert.Same(serverSide, got.Client);
@@ -134,6 +153,20 @@ namespace JalsaTor.Net.Tests
             Assert.Equal(0, quietDisconnects);
             quiet.Dispose();
             dropped.Dispose();
+        }
+
+        [Fact]
+        public void FrameSentFromOnAcceptReachesEveryConnectingClient()
+        {
+            int port = StartServer(new byte[] { 5, 6, 7 });
+            var got = new BlockingCollection<FrameInfo>();
+            var clients = Enumerable.Range(0, 10).Select(i => Connect(port, got)).ToList();
+            for (int i = 0; i < clients.Count; i++)
+            {
+                Assert.True(got.TryTake(out var frame, 10000));
+                Assert.Equal(new byte[] { 5, 6, 7 }, frame.Frame);
+            }
+            clients.ForEach(c => c.Dispose());
         }
 
         [Fact]

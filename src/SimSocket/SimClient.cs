@@ -70,7 +70,7 @@ namespace JalsaTor.Net.SimSocket
                 //接收回复消息
                 byte[] readBuff = new byte[1024];
                 SimStateObject.workSocket.ReceiveTimeout = 15000;
-                int bytesRead = SimStateObject.workSocket.Receive(readBuff);
+                int bytesRead = SimStateObject.workSocket.Receive(readBuff, 3, SocketFlags.None);
                 if (bytesRead > 0)
                 {
                     if (!_handerBase.ValidateHelloReply(ref readBuff, bytesRead))
@@ -193,10 +193,11 @@ namespace JalsaTor.Net.SimSocket
                         _isConnecting = true;
                         SimStateObject.lastReceivedTime = DateTime.Now;
                         OnDisConnect?.Invoke(this);
-                        if (IsAutoReconnect)
-                        {
-                            Connect();
-                        }
+                    }
+
+                    if (!this.IsConnect && IsAutoReconnect && !_disposed)
+                    {
+                        Connect();
                     }
                 }
                 catch
