@@ -188,16 +188,19 @@ namespace JalsaTor.Net.SimSocket
                         this.IsConnect = false;
                     }
 
-                    if (!this.IsConnect && !_isConnecting && !_disposed)
+                    if (!this.IsConnect && !_disposed)
                     {
-                        _isConnecting = true;
-                        SimStateObject.lastReceivedTime = DateTime.Now;
-                        OnDisConnect?.Invoke(this);
-                    }
-
-                    if (!this.IsConnect && IsAutoReconnect && !_disposed)
-                    {
-                        Connect();
+                        //每次断开只通知一次，自动重连时每个周期重试直至连上
+                        if (!_isConnecting)
+                        {
+                            _isConnecting = true;
+                            SimStateObject.lastReceivedTime = DateTime.Now;
+                            OnDisConnect?.Invoke(this);
+                        }
+                        if (IsAutoReconnect)
+                        {
+                            Connect();
+                        }
                     }
                 }
                 catch
