@@ -114,6 +114,20 @@ namespace JalsaTor.Net.Tests
             Assert.False(_serverGot.TryTake(out _, 200));
             Assert.False(clientGot.TryTake(out _, 0));
             client.Dispose();
+
+            //端口已被占用时，监听失败经异常回调报告
+            Exception failed = null;
+            var busy = TestNet.Context();
+            busy.AddService<SimServer>("busy").Configure(service =>
+            {
+                var server = (SimServer)service;
+                server.IpAddress = IPAddress.Loopback;
+                server.Port = port;
+                server.OnException = (ex, c) => failed = ex;
+            });
+            busy.Run();
+            Assert.True(TestNet.WaitUntil(() => failed != null), "监听失败未报告");
+            Assert.Equal(SocketError.AddressAlreadyInUse, Assert.IsType<SocketException>(failed).SocketErrorCode);
         }
 
         [Fact]

@@ -340,7 +340,7 @@ namespace JalsaTor.Net.SimSocket
                 }
                 else
                 {
-                    this.SimStateObject.workSocket.BeginSend(buffer, 0, buffer.Length, SocketFlags.None, null, null);
+                    this.SimStateObject.workSocket.BeginSend(buffer, 0, buffer.Length, SocketFlags.None, MySendCallback, this.SimStateObject.workSocket);
                 }
             }
             catch (Exception)
@@ -365,7 +365,7 @@ namespace JalsaTor.Net.SimSocket
                 }
                 else
                 {
-                    this.SimStateObject.workSocket.BeginSend(buffer, 0, buffer.Length, SocketFlags.None, null, null);
+                    this.SimStateObject.workSocket.BeginSend(buffer, 0, buffer.Length, SocketFlags.None, MySendCallback, this.SimStateObject.workSocket);
                 }
             }
             catch (Exception)
@@ -390,7 +390,7 @@ namespace JalsaTor.Net.SimSocket
                 }
                 else
                 {
-                    this.SimStateObject.workSocket.BeginSend(buffer, 0, buffer.Length, SocketFlags.None, null, null);
+                    this.SimStateObject.workSocket.BeginSend(buffer, 0, buffer.Length, SocketFlags.None, MySendCallback, this.SimStateObject.workSocket);
                 }
             }
             catch (Exception)
@@ -422,6 +422,22 @@ namespace JalsaTor.Net.SimSocket
             catch (Exception)
             {
                 throw;
+            }
+        }
+
+        /// <summary>
+        /// 异步发送完成回调，发送失败时触发异常回调
+        /// </summary>
+        /// <param name="ar"></param>
+        private void MySendCallback(IAsyncResult ar)
+        {
+            try
+            {
+                ((Socket)ar.AsyncState).EndSend(ar);
+            }
+            catch (Exception ex)
+            {
+                OnException?.Invoke(ex, this);
             }
         }
         #endregion

@@ -105,6 +105,7 @@ namespace JalsaTor.Net.SimSocket
                       }
                   });
                 t.Start();
+                t.ContinueWith(task => OnException?.Invoke(task.Exception.InnerException, null), TaskContinuationOptions.OnlyOnFaulted);
 
                 Task t1 = new Task(() =>
                 {
@@ -205,8 +206,11 @@ namespace JalsaTor.Net.SimSocket
                     }
                     else
                     {
-                        if (!clients.ContainsKey(stateObject.ID)) return;
-                        simClient = clients[stateObject.ID];
+                        lock (clients)
+                        {
+                            if (!clients.ContainsKey(stateObject.ID)) return;
+                            simClient = clients[stateObject.ID];
+                        }
                         HandlerBase handlerBase = HandlerManager.GetHandlerByVersion(simClient.SimSocketInfo.Version);
                         if (handlerBase != null)
                         {
@@ -240,6 +244,11 @@ namespace JalsaTor.Net.SimSocket
 
                     }
                 }
+                //握手未成功（无效Hello或对端在握手前关闭）则关闭连接
+                if (!stateObject.helloFlag)
+                {
+                    stateObject.workSocket.Dispose();
+                }
             }
             catch (Exception ex)
             {
@@ -267,9 +276,12 @@ namespace JalsaTor.Net.SimSocket
             SimClient simClient = null;
             try
             {
-                if (clients.ContainsKey(id))
+                lock (clients)
                 {
-                    simClient = clients[id];
+                    if (clients.ContainsKey(id))
+                    {
+                        simClient = clients[id];
+                    }
                 }
             }
             catch (Exception)
@@ -293,16 +305,19 @@ namespace JalsaTor.Net.SimSocket
                 {
                     DateTime now = DateTime.Now;
                     List<string> listRemove = new List<string>();
-                    foreach (var id in clients.Keys)
+                    lock (clients)
                     {
-                        var item = clients[id];
-                        TimeSpan span = now - item.SimStateObject.lastReceivedTime;
-
-                        if (span.Minutes >= 2)
+                        foreach (var id in clients.Keys)
                         {
-                            listRemove.Add(id);
-                            item.Dispose();
-                            OnConnectionGC?.Invoke(item);
+                            var item = clients[id];
+                            TimeSpan span = now - item.SimStateObject.lastReceivedTime;
+
+                            if (span.Minutes >= 2)
+                            {
+                                listRemove.Add(id);
+                                item.Dispose();
+                                OnConnectionGC?.Invoke(item);
+                            }
                         }
                     }
 
@@ -317,10 +332,9 @@ namespace JalsaTor.Net.SimSocket
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-
-                    throw;
+                    FyLogContext.Write(ex.Message);
                 }
 
             }

@@ -21,9 +21,11 @@ namespace JalsaTor.Net.SimSocket
                 _allDone.Reset();
                 _isback = false;
 
+                var previousReceive = client.OnReceive;
                 client.OnReceive = ReceiveCallback;
                 client.Send(data, isFinish);
                 _allDone.WaitOne(timeOut);
+                client.OnReceive = previousReceive;
                 if (!_isback)
                 {
                     throw new Exception("请求超时~");
