@@ -103,6 +103,15 @@ namespace JalsaTor.Net.Tests
             Assert.Equal("ping", back.Body["client"].StringValue);
             Assert.Null(listener.FindConnection("c2"));
             Assert.ThrowsAny<Exception>(() => listener.FindConnection(""));
+
+            //关闭自动重连后，断开不再重连
+            int dropped = 0;
+            var once = new LSTPConnection(IPAddress.Loopback, port, (request, response) => { }) { IsAutoReconnect = false };
+            once.OnDisConnect = c => Interlocked.Increment(ref dropped);
+            once.SimClient.IsConnect = false;
+            Assert.True(TestNet.WaitUntil(() => dropped == 1));
+            Thread.Sleep(300);
+            Assert.False(once.SimClient.IsConnect);
         }
 
         [Fact]
@@ -211,7 +220,9 @@ namespace JalsaTor.Net.Tests
             Assert.Equal(0, echo.Status);
             Assert.Equal("back", echo.Body["v"].StringValue);
             Assert.Equal(-1, Call(client.LSTPConnection, "/demo/none").Status);
-            Assert.Equal(1, Call(client.LSTPConnection, "/demo/boom").Status);
+            var boom = Call(client.LSTPConnection, "/demo/boom");
+            Assert.Equal(1, boom.Status);
+            Assert.Equal("boom", boom.Error);
 
             Assert.True(TestNet.WaitUntil(() => serverSide != null));
             var fromServer = Call(serverSide, "/demo/hello");

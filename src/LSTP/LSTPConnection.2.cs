@@ -52,7 +52,7 @@ namespace JalsaTor.Net.LSTP
         /// </summary>
         internal int ErrorCount { get; set; }
         /// <summary>
-        /// 请求时间
+        /// 请求时间，每收到一块的回复时刷新
         /// </summary>
         internal DateTime RequestTime { get; set; } = DateTime.Now;
         #endregion

@@ -34,7 +34,7 @@ namespace JalsaTor.Net.LSTP
         /// <summary>
         /// 是否自动重连
         /// </summary>
-        public bool IsAutoReconnect { get; set; } = true;
+        public bool IsAutoReconnect { get => SimClient.IsAutoReconnect; set => SimClient.IsAutoReconnect = value; }
 
 
         /// <summary>
@@ -281,6 +281,7 @@ namespace JalsaTor.Net.LSTP
                         }
                         if (val != null)
                         {
+                            val.RequestTime = DateTime.Now;
                             LSTPWebRequest request = null;
                             if (response.Status == 0)
                             {

@@ -110,7 +110,10 @@ namespace JalsaTor.Net.LSTP
             try
             {
                 LSTPConnection conn = new LSTPConnection(client);
-                this._connections.Add(conn);
+                lock (this._connections)
+                {
+                    this._connections.Add(conn);
+                }
                 client.Tag = conn;
                 this.OnAcceptCallback?.Invoke(conn);
             }catch(Exception ex)

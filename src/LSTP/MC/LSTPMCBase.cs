@@ -125,7 +125,7 @@ namespace JalsaTor.Net.LSTP.MC
                 }
                 catch (Exception ex)
                 {
-                    response.WriteError(1, ex.Message);
+                    response.WriteError(1, (ex.InnerException ?? ex).Message);
                 }
             }
             catch (Exception ex)
