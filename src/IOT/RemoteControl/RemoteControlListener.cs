@@ -88,6 +88,9 @@ namespace JalsaTor.Net.IOT.RemoteControl
                         }
                         catch (Exception ex)
                         {
+                            var error = new RemoteResult();
+                            error.SetError(ex.Message);
+                            SendResult(stateObject, error);
                         }
                     });
                 });

@@ -278,6 +278,7 @@ namespace JalsaTor.Net.IOT.DeviceEdge.Communication
             try
             {
                 DeviceCommand thisCmd = (DeviceCommand)ar.AsyncState;
+                thisCmd.IOTStateObject.WorkSocket.EndSend(ar);
                 string data = Converter.NumberConversion.BytesToHexString(thisCmd.Data, 0, thisCmd.Data.Length, false);
                 if (thisCmd.SendCount <= 1)
                 {
