@@ -100,7 +100,10 @@ namespace JalsaTor.Net
             byte[] result = new byte[length];
             try
             {
-                Read(result, 0, length);
+                if (Read(result, 0, length) < length)
+                {
+                    throw new EndOfStreamException();
+                }
             }
             catch (Exception)
             {
@@ -440,7 +443,10 @@ namespace JalsaTor.Net
             try
             {
                 byte[] bytes = new byte[length];
-                Read(bytes, 0, bytes.Length);
+                if (Read(bytes, 0, bytes.Length) < bytes.Length)
+                {
+                    throw new EndOfStreamException();
+                }
             }
             catch (Exception)
             {

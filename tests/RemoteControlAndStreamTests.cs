@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -67,6 +68,7 @@ namespace JalsaTor.Net.Tests
                 Assert.Equal(-1, stream.GetShort(big ? (short)0x0500 : (short)0x0005, -1));
                 Assert.Equal(5, stream.GetByte());
                 Assert.Equal(0, stream.GetInt(9, 0));
+                Assert.Throws<EndOfStreamException>(() => stream.GetByte());
                 Assert.Equal(BitConverter.ToString(data).Replace("-", ""), stream.ToString());
             }
 
