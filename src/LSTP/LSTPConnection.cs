@@ -76,7 +76,6 @@ namespace JalsaTor.Net.LSTP
                 this.SimClient = new SimClient(remoteIp, remotePort);
                 this.SimClient.Tag = this;
                 this.SimClient.OnReceive = this.OnReceive;
-                this.SimClient.IsAutoReconnect = this.IsAutoReconnect;
                 this.SimClient.OnDisConnect = (SimClient simClient) =>
                 {
                     this.OnDisConnect?.Invoke(this);
