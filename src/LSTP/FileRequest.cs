@@ -1,5 +1,3 @@
-using JalsaTor.IO;
-
 namespace JalsaTor.Net.LSTP
 {
     public class FileRequest

@@ -1,7 +1,4 @@
-using JalsaTor.AssistantServices;
-using JalsaTor.Net.SimSocket;
 using JalsaTor.IO;
-using JalsaTor.Converter;
 using System.IO;
 using System;
 using System.Collections.Generic;

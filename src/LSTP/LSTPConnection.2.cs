@@ -1,13 +1,4 @@
 using System;
-using JalsaTor.AssistantServices;
-using JalsaTor.Net.FyNetConnection;
-using JalsaTor.Net.FyNetConnection.Src;
-using JalsaTor.Extension;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Authentication;
-using JalsaTor.IO;
-using System.Net.Security;
-using System.Net.Sockets;
 
 namespace JalsaTor.Net.LSTP
 {

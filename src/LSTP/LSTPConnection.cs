@@ -1,18 +1,12 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Threading.Tasks;
 
 using JalsaTor.AssistantServices;
 using JalsaTor.Converter;
 using JalsaTor.Net.SimSocket;
 using System.IO;
-using System.Net.Http;
 using JalsaTor.IO;
-using System.Net.WebSockets;
-using System.Threading;
-using System.Net;
-using System.Runtime.CompilerServices;
 
 namespace JalsaTor.Net.LSTP
 {

@@ -1,4 +1,3 @@
-using JalsaTor.Converter;
 using JalsaTor.IO;
 
 namespace JalsaTor.Net.LSTP

@@ -1,8 +1,5 @@
 using System;
-using JalsaTor.Converter;
 using JalsaTor.IO;
-using System.Net.NetworkInformation;
-using System.Net.Http.Headers;
 
 namespace JalsaTor.Net.LSTP
 {

@@ -1,10 +1,3 @@
-using JalsaTor.AssistantServices;
-using JalsaTor.Net.FyNetConnection;
-using JalsaTor.Net.FyNetConnection.Src;
-using JalsaTor.Extension;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Authentication;
-
 namespace JalsaTor.Net.LSTP
 {
     /// <summary>

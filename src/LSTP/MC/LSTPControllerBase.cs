@@ -1,5 +1,3 @@
-using JalsaTor.Extension;
-
 namespace JalsaTor.Net.LSTP.MC
 {
     /// <summary>

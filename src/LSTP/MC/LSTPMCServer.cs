@@ -1,5 +1,3 @@
-using JalsaTor.Extension;
-using JalsaTor.IO;
 using System;
 using System.Net;
 

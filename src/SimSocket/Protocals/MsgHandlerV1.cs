@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Net.Sockets;
 using System.Text;
 
 namespace JalsaTor.Net.SimSocket.Protocals

@@ -1,8 +1,6 @@
 using JalsaTor.Extension;
-using JalsaTor.Net.FyNetConnection.Src;
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;

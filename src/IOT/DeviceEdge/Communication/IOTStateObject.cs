@@ -1,4 +1,3 @@
-using JalsaTor.AssistantServices;
 using JalsaTor.Net.FyNetConnection.Src;
 using System;
 using System.Collections.Generic;
