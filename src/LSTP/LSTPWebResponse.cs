@@ -44,7 +44,7 @@ namespace JalsaTor.Net.LSTP
                 Status = status;
                 Error = error;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
@@ -61,7 +61,7 @@ namespace JalsaTor.Net.LSTP
                 Status = status;
                 Error = error;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }

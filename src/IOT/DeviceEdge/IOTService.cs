@@ -102,7 +102,7 @@ namespace JalsaTor.Net.IOT.DeviceEdge
                     }
                 }                
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
@@ -143,7 +143,7 @@ namespace JalsaTor.Net.IOT.DeviceEdge
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }

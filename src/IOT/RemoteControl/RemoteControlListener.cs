@@ -93,7 +93,7 @@ namespace JalsaTor.Net.IOT.RemoteControl
                     });
                 });
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }

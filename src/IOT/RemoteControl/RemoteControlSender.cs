@@ -41,7 +41,7 @@ namespace JalsaTor.Net.IOT.RemoteControl
                     rr = JsonSerializer.Deserialize<RemoteResult>(json, new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
@@ -53,7 +53,7 @@ namespace JalsaTor.Net.IOT.RemoteControl
                     {
                         socket.Dispose();
                     }
-                    catch (Exception ex2)
+                    catch (Exception)
                     {
 
                     }

@@ -74,7 +74,7 @@ namespace JalsaTor.Net.LSTP.MC
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
@@ -148,7 +148,7 @@ namespace JalsaTor.Net.LSTP.MC
                 router = router.ToLower();
                 Routers.TryGetValue(router, out findRouterInfo);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }

@@ -30,7 +30,7 @@ namespace JalsaTor.Net.LSTP.MC
                 GetControllers();
                 LSTPConnection = new LSTPConnection(ip, port, OnRequest);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }

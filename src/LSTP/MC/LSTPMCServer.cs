@@ -29,7 +29,7 @@ namespace JalsaTor.Net.LSTP.MC
                 LSTPListener.Listen(null, OnRequest);
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }

@@ -61,7 +61,7 @@ namespace JalsaTor.Net.IOT.DeviceEdge.Communication
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
@@ -96,7 +96,7 @@ namespace JalsaTor.Net.IOT.DeviceEdge.Communication
                     _allDone.Set();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
@@ -262,7 +262,7 @@ namespace JalsaTor.Net.IOT.DeviceEdge.Communication
                     findResult.ReceiveCallback?.Invoke();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
