@@ -158,7 +158,7 @@ namespace JalsaTor.Net.LSTP
         }
 
 
-        private void OnException(Exception arg1, SimClient arg2)
+        private void OnException(Exception ex, SimClient client)
         {
 
         }

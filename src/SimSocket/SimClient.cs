@@ -16,7 +16,7 @@ namespace JalsaTor.Net.SimSocket
 
         internal SimClient()
         {
-            _handerBase = HandlerManager.GetHandlerByVersion(_version);
+            _handlerBase = HandlerManager.GetHandlerByVersion(_version);
         }
 
         /// <summary>
@@ -28,7 +28,7 @@ namespace JalsaTor.Net.SimSocket
         {
             try
             {
-                _handerBase = HandlerManager.GetHandlerByVersion(_version);
+                _handlerBase = HandlerManager.GetHandlerByVersion(_version);
                 SimSocketInfo = new SimSocketInfo();
                 SimSocketInfo.ID = HandlerBase.ConvertGUID(SimSocketInfo.guid.ToByteArray());
                 this.SimSocketInfo.RemoteEndPoint = new IPEndPoint(remoteIp, remotePort);
@@ -64,7 +64,7 @@ namespace JalsaTor.Net.SimSocket
 
 
                 //发送Hello消息
-                byte[] buffer = _handerBase.GenHelloCSPackage(SimSocketInfo.guid.ToByteArray(), _version);
+                byte[] buffer = _handlerBase.GenHelloCSPackage(SimSocketInfo.guid.ToByteArray(), _version);
                 SimStateObject.workSocket.Send(buffer);
 
                 //接收回复消息
@@ -73,7 +73,7 @@ namespace JalsaTor.Net.SimSocket
                 int bytesRead = SimStateObject.workSocket.Receive(readBuff, 3, SocketFlags.None);
                 if (bytesRead > 0)
                 {
-                    if (!_handerBase.ValidateHelloReply(ref readBuff, bytesRead))
+                    if (!_handlerBase.ValidateHelloReply(ref readBuff, bytesRead))
                     {
                         throw new Exception("connection failure~");
                     }
@@ -125,13 +125,13 @@ namespace JalsaTor.Net.SimSocket
                 stateObject.lastReceivedTime = DateTime.Now;
                 var bytesRead = SimStateObject.workSocket.EndReceive(ar);
 
-                List<FrameInfo> intFlags = null;
+                List<FrameInfo> frames = null;
                 if (bytesRead > 0)
                 {
-                    intFlags = _handerBase.DepackFrame(stateObject, bytesRead);
-                    if (intFlags != null)
+                    frames = _handlerBase.DepackFrame(stateObject, bytesRead);
+                    if (frames != null)
                     {
-                        foreach (var item in intFlags)
+                        foreach (var item in frames)
                         {
                             if (item.PackType == HandlerBase.EPackTypes.Normal)
                             {
@@ -277,7 +277,7 @@ namespace JalsaTor.Net.SimSocket
         #endregion
         #region Private
 
-        private HandlerBase _handerBase;
+        private HandlerBase _handlerBase;
         private ushort _version = 1;
         private Task _taskPing;
         private Task _taskCheck;
@@ -295,7 +295,7 @@ namespace JalsaTor.Net.SimSocket
         {
             try
             {
-                byte[] bytes = _handerBase.GenPingPackage();
+                byte[] bytes = _handlerBase.GenPingPackage();
                 SimStateObject.workSocket.Send(bytes);
             }
             catch (Exception)
@@ -312,7 +312,7 @@ namespace JalsaTor.Net.SimSocket
         {
             try
             {
-                byte[] bytes = _handerBase.GenPongPackage();
+                byte[] bytes = _handlerBase.GenPongPackage();
                 SimStateObject.workSocket.Send(bytes);
             }
             catch (Exception)
@@ -333,7 +333,7 @@ namespace JalsaTor.Net.SimSocket
         {
             try
             {
-                var buffer = _handerBase.PackFrame(new PackInfo() { Data = bytes, OpCode = 0, IsFinish = isFinish });
+                var buffer = _handlerBase.PackFrame(new PackInfo() { Data = bytes, OpCode = 0, IsFinish = isFinish });
                 if (isSync)
                 {
                     this.SimStateObject.workSocket.Send(buffer);
@@ -358,7 +358,7 @@ namespace JalsaTor.Net.SimSocket
         {
             try
             {
-                var buffer = _handerBase.PackFrame(ref bytes);
+                var buffer = _handlerBase.PackFrame(ref bytes);
                 if (isSync)
                 {
                     this.SimStateObject.workSocket.Send(buffer);
@@ -383,7 +383,7 @@ namespace JalsaTor.Net.SimSocket
         {
             try
             {
-                var buffer = _handerBase.PackFrame(data);
+                var buffer = _handlerBase.PackFrame(data);
                 if (isSync)
                 {
                     this.SimStateObject.workSocket.Send(buffer);

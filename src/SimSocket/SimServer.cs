@@ -214,12 +214,12 @@ namespace JalsaTor.Net.SimSocket
                         HandlerBase handlerBase = HandlerManager.GetHandlerByVersion(simClient.SimSocketInfo.Version);
                         if (handlerBase != null)
                         {
-                            List<FrameInfo> intFlags = null;
-                            intFlags = handlerBase.DepackFrame(stateObject, bytesRead);
+                            List<FrameInfo> frames = null;
+                            frames = handlerBase.DepackFrame(stateObject, bytesRead);
 
-                            if (intFlags != null)
+                            if (frames != null)
                             {
-                                foreach (var item in intFlags)
+                                foreach (var item in frames)
                                 {
                                     if (item.PackType == HandlerBase.EPackTypes.Normal)
                                     {

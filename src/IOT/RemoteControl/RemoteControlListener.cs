@@ -80,9 +80,9 @@ namespace JalsaTor.Net.IOT.RemoteControl
                         try
                         {
                             var json = Encoding.UTF8.GetString(data, 0, data.Length);
-                            var com = JsonSerializer.Deserialize<RemoteCommand>(json, new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
-                            var rr=ReceiveCallback?.Invoke(stateObject,com);
-                            SendResult(stateObject, rr);
+                            var command = JsonSerializer.Deserialize<RemoteCommand>(json, new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
+                            var result=ReceiveCallback?.Invoke(stateObject,command);
+                            SendResult(stateObject, result);
                         }
                         catch (Exception ex)
                         {

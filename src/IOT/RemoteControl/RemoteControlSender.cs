@@ -21,7 +21,7 @@ namespace JalsaTor.Net.IOT.RemoteControl
         /// <param name="remoteCommand"></param>
         public RemoteResult SendCommand(string remoteIp, int port, RemoteCommand remoteCommand)
         {
-            RemoteResult rr = null;
+            RemoteResult result = null;
             Socket socket = null;
             try
             {
@@ -34,11 +34,11 @@ namespace JalsaTor.Net.IOT.RemoteControl
                 socket.Connect(ep);
                 socket.Send(bytes);
                 var buffer = new byte[4096];
-                var d = socket.Receive(buffer);
-                if (d > 0)
+                var bytesRead = socket.Receive(buffer);
+                if (bytesRead > 0)
                 {
-                    json = Encoding.UTF8.GetString(buffer, 0, d);
-                    rr = JsonSerializer.Deserialize<RemoteResult>(json, new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
+                    json = Encoding.UTF8.GetString(buffer, 0, bytesRead);
+                    result = JsonSerializer.Deserialize<RemoteResult>(json, new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
                 }
             }
             catch (Exception)
@@ -59,7 +59,7 @@ namespace JalsaTor.Net.IOT.RemoteControl
                     }
                 }
             }
-            return rr;
+            return result;
         }
         #endregion
     }

@@ -87,9 +87,9 @@ namespace JalsaTor.Net.IOT.DeviceEdge.Communication
                             }
                             else
                             {
-                                Queue<DeviceCommand> cc = new Queue<DeviceCommand>();
-                                cc.Enqueue(command);
-                                _commands.Add(command.IOTStateObject, cc);
+                                Queue<DeviceCommand> queue = new Queue<DeviceCommand>();
+                                queue.Enqueue(command);
+                                _commands.Add(command.IOTStateObject, queue);
                             }
                         }
                     }
@@ -301,29 +301,29 @@ namespace JalsaTor.Net.IOT.DeviceEdge.Communication
             try
             {
                 var now = DateTime.Now;
-                List<IOTStateObject> remoteStateObjects = new List<IOTStateObject>();
+                List<IOTStateObject> removeStateObjects = new List<IOTStateObject>();
                 lock (_commands)
                 {
-                    foreach (var tt in _commands.Keys)
+                    foreach (var stateObject in _commands.Keys)
                     {
-                        if ((now - tt.LastSendTime).TotalMinutes >= 30)//30分钟未发送过指令
+                        if ((now - stateObject.LastSendTime).TotalMinutes >= 30)//30分钟未发送过指令
                         {
-                            if (_commands[tt].Count <= 0)//没有未发的指令
+                            if (_commands[stateObject].Count <= 0)//没有未发的指令
                             {
-                                remoteStateObjects.Add(tt);
+                                removeStateObjects.Add(stateObject);
                             }
                             else
                             {
-                                remoteStateObjects.Add(tt);
-                                FyLogContext.Write($"调试信息:CommunicationManager.GC:失效的连接依然有{_commands[tt].Count}条消息未发送");
+                                removeStateObjects.Add(stateObject);
+                                FyLogContext.Write($"调试信息:CommunicationManager.GC:失效的连接依然有{_commands[stateObject].Count}条消息未发送");
                             }
                         }
                     }
-                    if (remoteStateObjects.Count > 0)
+                    if (removeStateObjects.Count > 0)
                     {
-                        foreach (var tt in remoteStateObjects)
+                        foreach (var stateObject in removeStateObjects)
                         {
-                            _commands.Remove(tt);
+                            _commands.Remove(stateObject);
                         }
                     }
                 }

@@ -88,14 +88,14 @@ namespace JalsaTor.Net.IOT.DeviceEdge.Communication
         /// <param name="data"></param>
         /// <param name="needReply"></param>
         /// <param name="retryTime"></param>
-        private void Init(IOTStateObject iOTStateObject, string info, byte[] data, bool needReply, short retryTime, FilterHandler fileter = null, ReceiveCallbackHandler receiveCallback = null)
+        private void Init(IOTStateObject iOTStateObject, string info, byte[] data, bool needReply, short retryTime, FilterHandler filter = null, ReceiveCallbackHandler receiveCallback = null)
         {
             this.IOTStateObject = iOTStateObject;
             this.Info = info;
             this.Data = data;
             this.NeedReply = needReply;
             this.RetryTimes = retryTime;
-            this.FilterFunc = fileter;
+            this.FilterFunc = filter;
             this.ReceiveCallback = receiveCallback;
         }
         #endregion
