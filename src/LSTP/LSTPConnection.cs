@@ -93,7 +93,7 @@ namespace JalsaTor.Net.LSTP
             {
                 int pos = 0;
                 var cSon = CSon.Parse(frame.Frame.AsSpan(), ref pos, frame.Frame.Length);
-                if (IsRequest((cSon)))
+                if (IsRequest(cSon))
                 {
                     LSTPRequest request = new LSTPRequest();
                     request.Connection = this;
@@ -213,9 +213,7 @@ namespace JalsaTor.Net.LSTP
                 CSon obj = null;
                 if (length < FileBlock)
                 {
-                    var temp = val.AsSpan();
-                    temp = temp.Slice(0, length);
-                    obj = temp.ToArray();
+                    obj = val.AsSpan(0, length).ToArray();
                 }
                 else
                 {

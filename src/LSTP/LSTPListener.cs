@@ -127,7 +127,7 @@ namespace JalsaTor.Net.LSTP
             {
                 int pos = 0;
                 var cSon = CSon.Parse(frame.Frame.AsSpan(), ref pos, frame.Frame.Length);
-                if (IsRequest((cSon)))
+                if (IsRequest(cSon))
                 {
                     LSTPRequest request = new LSTPRequest();
                     request.Connection = (LSTPConnection)client.Tag;

@@ -333,7 +333,7 @@ namespace JalsaTor.Net.SimSocket
         {
             try
             {
-                var buffer = _handlerBase.PackFrame(new PackInfo() { Data = bytes, OpCode = 0, IsFinish = isFinish });
+                var buffer = _handlerBase.PackFrame(new PackInfo() { Data = bytes, OpCode = (byte)HandlerBase.EPackTypes.Normal, IsFinish = isFinish });
                 if (isSync)
                 {
                     this.SimStateObject.workSocket.Send(buffer);

@@ -182,7 +182,7 @@ namespace JalsaTor.Net.SimSocket
                                         simClient.SimStateObject = stateObject;
                                         simClient.SimSocketInfo.Version = helloInfo.Version;
                                         simClient.SimSocketInfo.RemoteEndPoint =
-                                            (IPEndPoint)(stateObject.workSocket.RemoteEndPoint);
+                                            (IPEndPoint)stateObject.workSocket.RemoteEndPoint;
                                         stateObject.helloFlag = true;
                                     }
                                     else
@@ -193,7 +193,7 @@ namespace JalsaTor.Net.SimSocket
                                         simClient.SimSocketInfo.Version = helloInfo.Version;
                                         simClient.SimSocketInfo.ID = helloInfo.Guid;
                                         simClient.SimSocketInfo.RemoteEndPoint =
-                                            (IPEndPoint)(stateObject.workSocket.RemoteEndPoint);
+                                            (IPEndPoint)stateObject.workSocket.RemoteEndPoint;
                                         stateObject.helloFlag = true;
                                         OnAccept?.Invoke(simClient);
                                         clients.Add(helloInfo.Guid, simClient);
@@ -214,8 +214,7 @@ namespace JalsaTor.Net.SimSocket
                         HandlerBase handlerBase = HandlerManager.GetHandlerByVersion(simClient.SimSocketInfo.Version);
                         if (handlerBase != null)
                         {
-                            List<FrameInfo> frames = null;
-                            frames = handlerBase.DepackFrame(stateObject, bytesRead);
+                            List<FrameInfo> frames = handlerBase.DepackFrame(stateObject, bytesRead);
 
                             if (frames != null)
                             {

@@ -65,7 +65,7 @@ namespace JalsaTor.Net.IOT.DeviceEdge
         /// <returns></returns>
         internal virtual IOTStateObject AcceptCallback(FyServer fyServer, Socket socket)
         {
-            var stateObject = OnAcceptCallback != null ? (IOTStateObject)OnAcceptCallback(fyServer, socket) : new IOTStateObject(1024, true) { };
+            var stateObject = OnAcceptCallback != null ? (IOTStateObject)OnAcceptCallback(fyServer, socket) : new IOTStateObject(1024, true);
             lock (_stateObjects)
             {
                 _stateObjects.Add(stateObject);

@@ -234,14 +234,14 @@ namespace JalsaTor.Net.SimSocket.Protocals
         }
 
         /// <summary>
-        /// 生成Ping1包
+        /// 生成Ping包
         /// </summary>
         internal override byte[] GenPingPackage()
         {
             byte[] result = null;
             try
             {
-                result = PackFrame(new PackInfo() { Data = null, IsFinish = true, OpCode = 0x1 });
+                result = PackFrame(new PackInfo() { Data = null, IsFinish = true, OpCode = (byte)EPackTypes.Ping });
             }
             catch (Exception)
             {
@@ -257,7 +257,7 @@ namespace JalsaTor.Net.SimSocket.Protocals
             byte[] result = null;
             try
             {
-                result = PackFrame(new PackInfo() { Data = null, IsFinish = true, OpCode = 0x2 });
+                result = PackFrame(new PackInfo() { Data = null, IsFinish = true, OpCode = (byte)EPackTypes.Pong });
             }
             catch (Exception)
             {

@@ -242,8 +242,7 @@ namespace JalsaTor.Net.IOT.DeviceEdge.Communication
                             //使用外部过滤器过滤
                             if (findResult.FilterFunc != null)
                             {
-                                var flag = findResult.FilterFunc(iOTStateObject, data);
-                                if (flag == false)
+                                if (!findResult.FilterFunc(iOTStateObject, data))
                                 {
                                     findResult = null;
                                 }
