@@ -24,7 +24,7 @@ namespace JalsaTor.Net.LSTP
         public Action<LSTPRequest, LSTPWebResponse> OnRequestCallback { get; set; }
 
         /// <summary>
-        /// 当接收到前段传输文件时，并需要保存文件，会调用此方法
+        /// 当接收到前端传输文件时，并需要保存文件，会调用此方法
         /// </summary>
         public Func<FileRequest, ReceiveFileConfig> OnBeginReceiveFile { get; set; }
         /// <summary>

@@ -62,8 +62,8 @@ namespace JalsaTor.Net.LSTP
         {
             try
             {
-                IAssistantServiceContext serAssServer= AssistantServiceContext.CreateService(30);
-                serAssServer.Run();
+                IAssistantServiceContext serviceContext= AssistantServiceContext.CreateService(30);
+                serviceContext.Run();
                 this.IP = remoteIp;
                 this.Port = remotePort;
                 this.OnRequestCallback = onRequestCallback;

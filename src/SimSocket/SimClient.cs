@@ -265,7 +265,7 @@ namespace JalsaTor.Net.SimSocket
         internal SimStateObjectBase SimStateObject { get; set; } = new SimStateObjectBase();
 
         /// <summary>
-        /// SimScoket客户端名称
+        /// SimSocket客户端名称
         /// </summary>
         public string Name { get; set; }
 

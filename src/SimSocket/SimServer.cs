@@ -266,7 +266,7 @@ namespace JalsaTor.Net.SimSocket
         }
 
         /// <summary>
-        /// 通过id获取simClilent
+        /// 通过id获取simClient
         /// </summary>
         /// <param name="id"></param>
         /// <returns></returns>

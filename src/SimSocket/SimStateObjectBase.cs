@@ -11,7 +11,7 @@ namespace JalsaTor.Net.SimSocket
     internal class SimStateObjectBase
     {
         /// <summary>
-        /// 数据接作用到的Socket
+        /// 数据接收用到的Socket
         /// </summary>
         internal Socket workSocket { get; set; }
 
@@ -48,7 +48,7 @@ namespace JalsaTor.Net.SimSocket
         internal byte[] buffer = new byte[BufferSize];
 
         /// <summary>
-        /// 蒋buffer中的数据获取进行拼接（流模式）
+        /// 将buffer中的数据获取进行拼接（流模式）
         /// </summary>
         internal List<byte> stream = new List<byte>();
 

@@ -33,7 +33,7 @@ namespace JalsaTor.Net.IOT.DeviceEdge
         /// </summary>
         public SubPackageMode SubPackageMode { get; set; }
         /// <summary>
-        /// Accpet回调事件
+        /// Accept回调事件
         /// </summary>
         public event FyServer.OnAcceptHandler OnAcceptCallback;
         /// <summary>
